@@ -1,0 +1,9 @@
+using System.Runtime.InteropServices;
+
+namespace LeafComService
+{
+    [ComVisible(true)]
+    public interface IWebConsole
+    {
+    }
+}
