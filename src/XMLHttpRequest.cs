@@ -282,7 +282,8 @@ namespace Leaf.WebClient {
                     if(String.IsNullOrEmpty(url) && String.IsNullOrEmpty(Session.Instance.Host))
                         throw new ArgumentNullException("URL must be specified");
 
-                    if(!Uri.TryCreate(url, UriKind.Absolute, out uri)) {
+                    // Mono reads a path such as "/a" as an absolute file URI
+                    if(!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.IsFile) {
                         url = Session.Instance.Host + url;
                         Uri.TryCreate(url, UriKind.Absolute, out uri);
                     }
