@@ -96,6 +96,7 @@ namespace Leaf.WebClient.Tests
             // A 404 fires onerror and keeps its status; a removed listener is not called.
             done.Reset();
             int errors = 0;
+            xhr = new XMLHttpRequest();
             xhr.open("GET", url + "/missing");
             xhr.addEventListener("error", new Action<object, object>((sender, arg) => errors++));
             xhr.addEventListener("readystatechange", new Action<object, object>((sender, arg) => errors += 100));

@@ -17,10 +17,12 @@ namespace LeafLite.Model.utils
         }
 
         /// <summary>
-        /// Clears the console; false when it could not.
+        /// Clears the console; false when it could not (no console, or its output is redirected).
         /// </summary>
         public static bool ClearConsole()
         {
+            if (Console.IsOutputRedirected)
+                return false;
             try
             {
                 Console.Clear();
