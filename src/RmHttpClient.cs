@@ -56,10 +56,14 @@ namespace Leaf.WebClient
 
 
 
+            // The formatter sinks take only typeFilterLevel: Mono's refuse any other key
+            Hashtable formatter = new Hashtable();
+            formatter["typeFilterLevel"] = configuration["typeFilterLevel"];
+
             // Create an IpcChannel with the given properties. 
             client = new IpcChannel(configuration,
-                    new BinaryClientFormatterSinkProvider(configuration, null) /* IClientChannelSinkProvider */,
-                    new BinaryServerFormatterSinkProvider(configuration, null) /* IServerChannelSinkProvider */);
+                    new BinaryClientFormatterSinkProvider(formatter, null) /* IClientChannelSinkProvider */,
+                    new BinaryServerFormatterSinkProvider(formatter, null) /* IServerChannelSinkProvider */);
 
             // Register the client channel.
             ChannelServices.RegisterChannel(client, false);
