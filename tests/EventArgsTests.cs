@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Leaf.WebClient;
 using Xunit;
 
 namespace Leaf.WebClient.Tests
