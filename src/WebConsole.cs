@@ -172,7 +172,7 @@ namespace Leaf.WebClient
         #region Methods
         private string BuildString(string prefix, string message)
         {
-            StringBuilder sb = new StringBuilder(prefix);
+            StringBuilder sb = new StringBuilder(string.IsNullOrEmpty(currentCountTitle) ? prefix : string.Empty);
 
             if (!string.IsNullOrEmpty(currentCountTitle))
             {

@@ -36,7 +36,7 @@ namespace Leaf.WebClient {
         private ExtendedReadyNasServiceDelegate m_onload;
         private ExtendedReadyNasServiceDelegate m_onerror;
         private ExtendedReadyNasServiceDelegate m_onabort;
-        private WeakReference m_allresponseheaders;
+        private WebHeaderCollection m_allresponseheaders;
         private int m_statuscode;
         private string m_statustext;
         private string m_responseText;
@@ -235,7 +235,7 @@ namespace Leaf.WebClient {
             get {
                 try {
                     if(this.m_readyState == (int)ReadyState.COMPLETED) {
-                        return ASCIIEncoding.ASCII.GetBytes(this.m_responseText);
+                        return Encoding.UTF8.GetBytes(this.m_responseText ?? String.Empty);
                     }
                     else {
                         throw new InvalidOperationException("Getting response body is forbidden at current ReadyState");
@@ -312,6 +312,10 @@ namespace Leaf.WebClient {
                     }
 
                     //Update open state
+                    this.m_statuscode = 0;
+                    this.m_statustext = String.Empty;
+                    this.m_responseText = null;
+                    this.m_allresponseheaders = null;
                     this.m_readyState = (int)ReadyState.LOADING;
                 }
                 catch(Exception ex) {
@@ -420,7 +424,7 @@ namespace Leaf.WebClient {
                     this.m_readyState == (int)ReadyState.COMPLETED
                 ) {
                     if(this.m_allresponseheaders != null)
-                        return System.Text.Encoding.UTF8.GetString(((WebHeaderCollection)this.m_allresponseheaders.Target).ToByteArray());
+                        return System.Text.Encoding.UTF8.GetString(this.m_allresponseheaders.ToByteArray());
                     return String.Empty;
                 }
                 else {
@@ -456,7 +460,7 @@ namespace Leaf.WebClient {
                     this.m_readyState == (int)ReadyState.COMPLETED
                 ) {
                     if(this.m_allresponseheaders != null)
-                        return ((WebHeaderCollection)this.m_allresponseheaders.Target).Get(header);
+                        return this.m_allresponseheaders.Get(header);
                     return String.Empty;
                 }
                 else {
@@ -557,6 +561,7 @@ namespace Leaf.WebClient {
 
 
         private void ReqWork(object state) {
+            HttpWebRequest sent = this.request;
             try {
                 #region WebRequest Send and Receive
                 try {
@@ -590,7 +595,8 @@ namespace Leaf.WebClient {
                     try {
                         this.m_statuscode = (int)((HttpWebResponse)webex.Response).StatusCode;
                         this.m_statustext = ((HttpWebResponse)webex.Response).StatusDescription;
-                        this.m_allresponseheaders = new WeakReference(webex.Response.Headers);
+                        this.m_allresponseheaders = webex.Response.Headers;
+                        webex.Response.Close();
                     }
                     catch { }
                     if(webex.Status == System.Net.WebExceptionStatus.Timeout) {
@@ -624,31 +630,33 @@ namespace Leaf.WebClient {
                 #endregion
             }
             finally {
-
-                this.request = null;
-                if(this.m_onreadystatechange != null) {
-                    this.m_onreadystatechange.Dispose();
-                    this.m_onreadystatechange = null;
-                }
-                if(this.m_ontimeout != null) {
-                    this.m_ontimeout.Dispose();
-                    this.m_ontimeout = null;
-                }
-                if(this.m_onprogress != null) {
-                    this.m_onprogress.Dispose();
-                    this.m_onprogress = null;
-                }
-                if(this.m_onload != null) {
-                    this.m_onload.Dispose();
-                    this.m_onload = null;
-                }
-                if(this.m_onerror != null) {
-                    this.m_onerror.Dispose();
-                    this.m_onerror = null;
-                }
-                if(this.m_onabort != null) {
-                    this.m_onabort.Dispose();
-                    this.m_onabort = null;
+                // A callback that opened this object again keeps the new request and its handlers
+                if(this.request == sent) {
+                    this.request = null;
+                    if(this.m_onreadystatechange != null) {
+                        this.m_onreadystatechange.Dispose();
+                        this.m_onreadystatechange = null;
+                    }
+                    if(this.m_ontimeout != null) {
+                        this.m_ontimeout.Dispose();
+                        this.m_ontimeout = null;
+                    }
+                    if(this.m_onprogress != null) {
+                        this.m_onprogress.Dispose();
+                        this.m_onprogress = null;
+                    }
+                    if(this.m_onload != null) {
+                        this.m_onload.Dispose();
+                        this.m_onload = null;
+                    }
+                    if(this.m_onerror != null) {
+                        this.m_onerror.Dispose();
+                        this.m_onerror = null;
+                    }
+                    if(this.m_onabort != null) {
+                        this.m_onabort.Dispose();
+                        this.m_onabort = null;
+                    }
                 }
             }
         }
@@ -663,7 +671,7 @@ namespace Leaf.WebClient {
 
             this.m_statuscode = (int)rs.StatusCode;
             this.m_statustext = rs.StatusDescription;
-            this.m_allresponseheaders = new WeakReference(rs.Headers);
+            this.m_allresponseheaders = rs.Headers;
 
 
             using(StreamReader streamResponse = new StreamReader(rs.GetResponseStream())) {

@@ -37,7 +37,7 @@ namespace Leaf.WebClient.Tests
 
             string text = output.ToString();
             foreach (string line in new[] { "[LOG]: a 1 b", "[WARNING]: w {0}", "[ASSERT]: shown", "<g1>", "</g1>", "</g0>",
-                "[INFO]: c1) [INFO]: x", "[INFO]: c2) [INFO]: y", "[DEBUG]: d1) [DEBUG]: z" })
+                "c1) [INFO]: x", "c2) [INFO]: y", "d1) [DEBUG]: z" })
                 Assert.Contains(line + Environment.NewLine, text);
             Assert.DoesNotContain("hidden", text);
             Assert.Contains("[STACK TRACE]: '", text);

@@ -49,7 +49,7 @@ namespace Leaf.WebClient.Tests
                 if (request.Url.AbsolutePath == "/missing")
                     context.Response.StatusCode = 404;
                 context.Response.Headers.Add("X-Reply", "yes");
-                byte[] reply = System.Text.Encoding.ASCII.GetBytes(string.Join(" ", request.HttpMethod,
+                byte[] reply = System.Text.Encoding.UTF8.GetBytes(string.Join(" ", request.HttpMethod,
                     request.Url.AbsolutePath, body, request.Headers["X-Test"]) +
                     (request.Url.AbsolutePath == "/who" ? " " + request.Headers["Cookie"] : ""));
                 context.Response.OutputStream.Write(reply, 0, reply.Length);
@@ -72,13 +72,25 @@ namespace Leaf.WebClient.Tests
             Assert.Equal(200, xhr.status);
             Assert.Equal("OK", xhr.statusText);
             Assert.Equal("GET /a  h1", xhr.responseText);
-            Assert.Equal("GET /a  h1", System.Text.Encoding.ASCII.GetString(xhr.responseBody));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Assert.Equal("yes", xhr.getResponseHeader("X-Reply"));
             Assert.Contains("X-Reply: yes", xhr.getAllResponseHeaders());
 
             xhr.open("POST", url + "/b", false);
-            xhr.send("payload");
-            Assert.Equal("POST /b payload ", xhr.responseText);
+            xhr.send("pay\u00e9");
+            Assert.Equal("POST /b pay\u00e9 ", xhr.responseText);
+            Assert.Equal(System.Text.Encoding.UTF8.GetBytes("POST /b pay\u00e9 "), xhr.responseBody);
+
+            // A request that fails keeps nothing of the one before it.
+            xhr.open("GET", url + "/missing", false);
+            xhr.send();
+            Assert.Equal(404, xhr.status);
+            Assert.Null(xhr.responseText);
+            Assert.Empty(xhr.responseBody);
+            xhr.open("GET", "http://127.0.0.1:1/", false);
+            xhr.send();
+            Assert.Equal(0, xhr.status);
         }
 
         [Fact]
@@ -92,6 +104,18 @@ namespace Leaf.WebClient.Tests
             xhr.send();
             Wait(done);
             Assert.Equal("GET /c  ", loaded);
+
+            // onload may send the same object again, as a chain of requests does.
+            done.Reset();
+            int loads = 0;
+            xhr.open("GET", url + "/d");
+            xhr.onload = new Action<object, object>((sender, arg) => {
+                if (++loads == 1) { xhr.open("GET", url + "/e"); xhr.send(); }
+                else { loaded = xhr.responseText; done.Set(); }
+            });
+            xhr.send();
+            Wait(done);
+            Assert.Equal("GET /e  ", loaded);
 
             // A 404 fires onerror and keeps its status; a removed listener is not called.
             done.Reset();
