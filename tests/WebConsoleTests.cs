@@ -36,9 +36,10 @@ namespace Leaf.WebClient.Tests
             }
 
             string text = output.ToString();
+            string[] lines = text.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
             foreach (string line in new[] { "[LOG]: a 1 b", "[WARNING]: w {0}", "[ASSERT]: shown", "<g1>", "</g1>", "</g0>",
                 "c1) [INFO]: x", "c2) [INFO]: y", "d1) [DEBUG]: z" })
-                Assert.Contains(line + Environment.NewLine, text);
+                Assert.Contains(line, lines);
             Assert.DoesNotContain("hidden", text);
             Assert.Contains("[STACK TRACE]: '", text);
             Assert.Contains("WebConsole.trace", text);
