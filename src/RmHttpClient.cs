@@ -260,8 +260,8 @@ namespace Leaf.WebClient
         internal bool IsReady(int timeout)
         {
 
-            int w = 0;
-            while (w < maxattempt && semaphore.IsLocked == true)
+            int attempt = 0;
+            while (attempt < maxattempt && semaphore.IsLocked == true)
             {
                 try
                 {
@@ -271,7 +271,7 @@ namespace Leaf.WebClient
                 {
                     Application.DoEvents();
                     Thread.Sleep(timeout);
-                    w++;
+                    attempt++;
 
                     continue;
                 }
@@ -290,7 +290,7 @@ namespace Leaf.WebClient
 
                 if (client != null)
                 {
-                    ChannelServices.UnregisterChannel(client as IChannel);
+                    ChannelServices.UnregisterChannel(client);
                     client = null;
                 }
             }
