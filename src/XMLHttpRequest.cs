@@ -570,9 +570,8 @@ namespace Leaf.WebClient {
                         throw new NotImplementedException("Only string data type implemented now.");
                     }
                     if(request.Method != "GET" && state != null) {
-                        String strprocessedmessage = state.ToString();
                         using(StreamWriter sw = new StreamWriter(request.GetRequestStream())) {
-                            sw.Write(strprocessedmessage);
+                            sw.Write(state.ToString());
                             sw.Flush();
                             sw.Close();
                         }
@@ -662,7 +661,7 @@ namespace Leaf.WebClient {
         }
 
         private void ReadResponse(HttpWebResponse rs) {
-            #region Cooky Handling
+            #region Cookie Handling
             lock(Session.Instance.Cookies.SyncRoot) {
                 Session.Instance.Cookies.Add(rs.Cookies);
                 Session.Instance.Cookies.Add(request.CookieContainer.GetCookies(request.RequestUri));
